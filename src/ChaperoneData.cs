@@ -1,0 +1,6 @@
+/// <summary>
+/// The play area's data, held by ViveData.
+/// </summary>
+public class ChaperoneData
+{
+}
