@@ -683,6 +683,8 @@ public class MakeCubes : MonoBehaviour {
                 }
             }
             cpuBuffer.SetData(cpuCubes);
+            cpuMat.SetPass(0);
+            Graphics.DrawProcedural(MeshTopology.Points, cpuCubes.Length);
         }
     }
 

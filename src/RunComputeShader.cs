@@ -4,7 +4,7 @@ public class RunComputeShader : MonoBehaviour {
 
 	// Use this for initialization
 	void Start () {
-	
+		RunShader();
 	}
 	
 	// Update is called once per frame

@@ -157,6 +157,7 @@ public class SceneTests
         Assert.Equal(1 - 0.005f, compute.values["dampening"]);
         Assert.Equal(new[] { 0, 20, 20, 20 }, compute.dispatch);
         Assert.Equal((scene.cubes.mat, MeshTopology.Points, 1000), Graphics.draws[0]);
+        Assert.Equal((scene.cubes.cpuMat, MeshTopology.Points, 500), Graphics.draws[1]);
 
         Frames(scene, 3);
         Assert.Equal(-2.5f, (float)compute.values["controllerMassR"], 4);
@@ -238,11 +239,20 @@ public class SceneTests
     }
 
     [Fact]
+    public void RunComputeShaderBuildsItsOutputTexture()
+    {
+        Play(Still);
+        RenderTexture texture = RenderTexture.created.Single();
+        Assert.Equal((256, 256, true), (texture.width, texture.height, texture.enableRandomWrite));
+    }
+
+    [Fact]
     public void PlayerRunsTheReplayAndPrintsTheSummary()
     {
         string log = Output(() => Program.Main(new[] { "3", "controllers.txt" }));
         Assert.Contains("== after 3 frames ==", log);
         Assert.Contains("dispatch: kernel 0, 20x20x20", log);
+        Assert.Contains("draw: CpuPoints, Points, 500 vertices", log);
         Assert.Contains("reflection probe at (0.00, 1.60, 0.00), centre (0.00, 0.90, 0.00)", log);
     }
 }
