@@ -115,9 +115,9 @@ public class MakeCubes : MonoBehaviour {
         if (doCpuCubes)
         {
             cpuCubes = CreateCPUCubes();
-            // Sized by cubeCount, not cpuCubeCount, so it is never smaller than the cpuCubes array
-            // written into it each frame.
-            cpuBuffer = new ComputeBuffer(cubeCount, 56);
+            // Sized by the larger of cubeCount and cpuCubeCount, so it is never smaller than the
+            // cpuCubes array written into it each frame.
+            cpuBuffer = new ComputeBuffer(Mathf.Max(cubeCount, cpuCubeCount), 56);
             cpuMat.SetBuffer("bufferPoints", cpuBuffer);
         }
         CSKernel = compute.FindKernel("CSMain");
@@ -437,6 +437,7 @@ public class MakeCubes : MonoBehaviour {
                         {
                             // Parsed as float then truncated, so "12.7" gives 12.
                             this.cpuCubeCount = (int)Mathf.Clamp(float.Parse(pieces[1]), 0, 1000);
+                            this.lightCount = Mathf.Clamp(this.lightCount, 0, cpuCubeCount);
                         }
                         catch (System.Exception)
                         {
@@ -449,8 +450,7 @@ public class MakeCubes : MonoBehaviour {
                     {
                         try
                         {
-                            // Capped by the cpuCubeCount at this moment, so a lightcount line
-                            // placed before cpucubecount is clamped against the old value.
+                            // Capped by cpuCubeCount; a later cpucubecount line caps it again.
                             this.lightCount = (int)Mathf.Clamp(float.Parse(pieces[1]), 0, cpuCubeCount);
                         }
                         catch (System.Exception)
@@ -692,7 +692,7 @@ public class MakeCubes : MonoBehaviour {
     {
 
         compute.SetVector("controllerPositionR", new Vector4(rightSpawner.position.x, rightSpawner.position.y, rightSpawner.position.z));
-        compute.SetVector("controllerVelocityR", new Vector4(ViveInput.Right.Forward.x, ViveInput.Right.Forward.y, ViveInput.Right.Forward.z));
+        compute.SetVector("controllerVelocityR", new Vector4(ViveInput.Right.Velocity.x, ViveInput.Right.Velocity.y, ViveInput.Right.Velocity.z));
         // Grip flips the sign and scales by 0.1, turning a full-strength pull into a weak push;
         // trigger at 0 zeroes the force.
         compute.SetFloat("controllerMassR", controllerForce * (ViveInput.Right.Buttons.Grip.Equals(ButtonState.Pressed) ? -.1f : 1) * ViveInput.Right.TriggerAxis);
@@ -814,7 +814,7 @@ public class MakeCubes : MonoBehaviour {
         Color tempCol = new Color(velocityNormal.x*.5f + .5f,
             velocityNormal.y*.5f+.5f, velocityNormal.z*.5f+.5f, 1);
 
-        if(Vector4.Magnitude(new Vector4(tempCol.r, tempCol.g, tempCol.b, tempCol.a)) > .8f)
+        if(Vector3.Magnitude(new Vector3(tempCol.r, tempCol.g, tempCol.b)) > .8f)
         {
             tempCol.r = 1 - tempCol.r;
         }

@@ -20,7 +20,7 @@ public class TestPipe : MonoBehaviour {
         PipeData newData = new PipeData();
         newData.color = Color.Lerp(Color.red, Color.cyan, Mathf.Sin(Time.time * .5f) * .5f + .5f);
         newData.position = ViveInput.Right.Position;
-        newData.rotation = Q2V(Quaternion.LookRotation(data.Count>0?ViveInput.Right.Position - data[data.Count - 1].position:ViveInput.Right.Forward, ViveInput.Right.Up));
+        newData.rotation = Q2V(Quaternion.LookRotation(data.Count>0 && Vector3.Magnitude(ViveInput.Right.Position - data[data.Count - 1].position) > 0?ViveInput.Right.Position - data[data.Count - 1].position:ViveInput.Right.Forward, ViveInput.Right.Up));
         newData.time = Time.time;
         newData.speed = ViveInput.Right.Velocity * .4f;
 

@@ -119,8 +119,9 @@ public class SceneTests
             Assert.Equal(1000, scene.cubes.cubeCount);
 
             File.WriteAllText(Path.Combine(folder, "userprefs.txt"),
-                "// settings\n\nCUBECOUNT:2000\ncontrollerForce:500\nmaxVelocity:fast\nrenderStyle:sparkles\nantialiasing:3\n");
-            log = Output(() => scene = Play(Still, null, cubes => { cubes.loadData = true; cubes.mat = cubes.materialOptions[2]; }));
+                "// settings\n\nCUBECOUNT:2000\ncontrollerForce:500\nmaxVelocity:fast\nrenderStyle:sparkles\nantialiasing:3\nlightCount:5\ncpuCubeCount:3\n");
+            log = Output(() => { scene = Play(Still, null, cubes => { cubes.loadData = true; cubes.mat = cubes.materialOptions[2]; }); Frames(scene, 1); });
+            Assert.Equal(3, scene.cubes.lightCount);
             Assert.Equal(2000, ((ComputeBuffer)scene.cubes.compute.values["outputBuffer"]).count);
             Assert.Equal(200, scene.cubes.controllerForce);
             Assert.Equal(8, scene.cubes.maxVelocity);
@@ -163,6 +164,10 @@ public class SceneTests
         Assert.Equal(-2.5f, (float)compute.values["controllerMassR"], 4);
         Assert.Equal(0.25f, scene.rightCtrl.value);
         Assert.Equal(0f, scene.leftCtrl.value);
+
+        scene = Play(Still, null, cubes => { cubes.cubeCount = 100; });
+        Frames(scene, 1);
+        Assert.Equal((scene.cubes.cpuMat, MeshTopology.Points, 500), Graphics.draws[1]);
     }
 
     [Fact]

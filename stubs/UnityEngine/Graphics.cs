@@ -20,8 +20,15 @@ namespace UnityEngine
 
         public ComputeBuffer(int count, int stride) { this.count = count; }
 
+        /// <summary>
+        /// More elements than the buffer holds throw, as in Unity.
+        /// </summary>
         public void SetData(Array data)
         {
+            if (data.Length > count)
+            {
+                throw new ArgumentException("SetData(): " + data.Length + " elements is out of bounds; buffer has " + count + " elements");
+            }
             this.data = (Array)data.Clone();
             setDataCount++;
         }

@@ -132,6 +132,7 @@ namespace UnityEngine
     {
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static int Max(int a, int b) => a > b ? a : b;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp(t, 0, 1);
         public static float Sin(float f) => (float)Math.Sin(f);
     }
