@@ -20,7 +20,8 @@ public class TestPipe : MonoBehaviour {
         PipeData newData = new PipeData();
         newData.color = Color.Lerp(Color.red, Color.cyan, Mathf.Sin(Time.time * .5f) * .5f + .5f);
         newData.position = ViveInput.Right.Position;
-        newData.rotation = Q2V(Quaternion.LookRotation(data.Count>0 && Vector3.Magnitude(ViveInput.Right.Position - data[data.Count - 1].position) > 0?ViveInput.Right.Position - data[data.Count - 1].position:ViveInput.Right.Forward, ViveInput.Right.Up));
+        Vector3 step = data.Count>0?ViveInput.Right.Position - data[data.Count - 1].position:Vector3.zero;
+        newData.rotation = Q2V(Quaternion.LookRotation(Vector3.Magnitude(step) > 0?step:ViveInput.Right.Forward, ViveInput.Right.Up));
         newData.time = Time.time;
         newData.speed = ViveInput.Right.Velocity * .4f;
 
