@@ -548,8 +548,7 @@ public class MakeCubes : MonoBehaviour {
             var curCube = new CubeData();
 
             // Fills a sphere of radius 0.5 centred 1.2 units up.
-            Vector3 position = new Vector3(0, 1.2f, 0) + UnityEngine.Random.insideUnitSphere * 0.5f;
-            curCube.position = position;
+            curCube.position = new Vector3(0, 1.2f, 0) + UnityEngine.Random.insideUnitSphere * 0.5f;
 
             //Scale
             curCube.scale = Vector3.one * UnityEngine.Random.Range(0.001f, 0.002f);
@@ -587,8 +586,7 @@ public class MakeCubes : MonoBehaviour {
 
             var curCube = new CubeData();
 
-            Vector3 position = new Vector3(0, 1.2f, 0) + UnityEngine.Random.insideUnitSphere * 0.5f;
-            curCube.position = position;
+            curCube.position = new Vector3(0, 1.2f, 0) + UnityEngine.Random.insideUnitSphere * 0.5f;
 
             //Scale
             curCube.scale = Vector3.one * UnityEngine.Random.Range(0.001f, 0.002f);
