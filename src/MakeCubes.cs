@@ -152,8 +152,6 @@ public class MakeCubes : MonoBehaviour {
 
                     if (line.StartsWith("//")) { continue; }
 
-                    string fullLine = line;
-
                     // RemoveEmptyEntries means "key:" leaves one piece, so pieces[1] throws; for
                     // numeric keys the local catch logs it, elsewhere the outer catch stops
                     // reading the file.
@@ -167,7 +165,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting cubeCount. Current line is " + fullLine);
+                            Debug.Log("Failed setting cubeCount. Current line is " + line);
                         }
 
                         Debug.Log("Set cubeCount to " + this.cubeCount);
@@ -202,7 +200,7 @@ public class MakeCubes : MonoBehaviour {
                         else
                         {
                             this.mat = materialOptions[0];
-                            Debug.Log("Failed setting render style. Current line is " + fullLine);
+                            Debug.Log("Failed setting render style. Current line is " + line);
                         }
                     }
                     else if (pieces[0].ToLower().Equals("antialiasing"))
@@ -231,7 +229,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting anti-aliasing. Current line is " + fullLine);
+                            Debug.Log("Failed setting anti-aliasing. Current line is " + line);
                         }
 
                         Debug.Log("Set antialiasing to " + QualitySettings.antiAliasing);
@@ -244,7 +242,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting controllerForce. Current line is " + fullLine);
+                            Debug.Log("Failed setting controllerForce. Current line is " + line);
                         }
 
                         Debug.Log("Set controllerForce to " + this.controllerForce);
@@ -257,7 +255,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting minForce. Current line is " + fullLine);
+                            Debug.Log("Failed setting minForce. Current line is " + line);
                         }
 
                         Debug.Log("Set minForce to " + this.minForce);
@@ -270,7 +268,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting maxForce. Current line is " + fullLine);
+                            Debug.Log("Failed setting maxForce. Current line is " + line);
                         }
 
                         Debug.Log("Set maxForce to " + this.maxForce);
@@ -283,7 +281,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting dispersionDistance. Current line is " + fullLine);
+                            Debug.Log("Failed setting dispersionDistance. Current line is " + line);
                         }
 
                         Debug.Log("Set dispersionDistance to " + this.dispersionDistance);
@@ -296,7 +294,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting dispersionFactor. Current line is " + fullLine);
+                            Debug.Log("Failed setting dispersionFactor. Current line is " + line);
                         }
 
                         Debug.Log("Set dispersionFactor to " + this.dispersionFactor);
@@ -309,7 +307,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting dampening. Current line is " + fullLine);
+                            Debug.Log("Failed setting dampening. Current line is " + line);
                         }
 
                         Debug.Log("Set dampening to " + this.dampening);
@@ -322,7 +320,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting maxVelocity. Current line is " + fullLine);
+                            Debug.Log("Failed setting maxVelocity. Current line is " + line);
                         }
 
                         Debug.Log("Set maxVelocity to " + this.maxVelocity);
@@ -335,7 +333,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting minCharge. Current line is " + fullLine);
+                            Debug.Log("Failed setting minCharge. Current line is " + line);
                         }
 
                         Debug.Log("Set minCharge to " + this.minCharge);
@@ -348,7 +346,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting maxCharge. Current line is " + fullLine);
+                            Debug.Log("Failed setting maxCharge. Current line is " + line);
                         }
 
                         Debug.Log("Set maxCharge to " + this.maxCharge);
@@ -361,7 +359,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting shadowStrength. Current line is " + fullLine);
+                            Debug.Log("Failed setting shadowStrength. Current line is " + line);
                         }
 
                         Debug.Log("Set shadowStrength to " + this.shadowStrength);
@@ -374,7 +372,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting minBrightness. Current line is " + fullLine);
+                            Debug.Log("Failed setting minBrightness. Current line is " + line);
                         }
 
                         Debug.Log("Set minBrightness to " + this.minBrightness);
@@ -387,7 +385,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting lightRadius. Current line is " + fullLine);
+                            Debug.Log("Failed setting lightRadius. Current line is " + line);
                         }
 
                         Debug.Log("Set lightRadius to " + this.lightRadius);
@@ -400,7 +398,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting minSize. Current line is " + fullLine);
+                            Debug.Log("Failed setting minSize. Current line is " + line);
                         }
 
                         Debug.Log("Set minSize to " + this.minSize);
@@ -413,7 +411,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting maxSize. Current line is " + fullLine);
+                            Debug.Log("Failed setting maxSize. Current line is " + line);
                         }
 
                         Debug.Log("Set maxSize to " + this.maxSize);
@@ -426,7 +424,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting maxSizeDistance. Current line is " + fullLine);
+                            Debug.Log("Failed setting maxSizeDistance. Current line is " + line);
                         }
 
                         Debug.Log("Set maxSizeDistance to " + this.maxSizeDistance);
@@ -441,7 +439,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting cpuCubeCount. Current line is " + fullLine);
+                            Debug.Log("Failed setting cpuCubeCount. Current line is " + line);
                         }
 
                         Debug.Log("Set cpuCubeCount to " + this.cpuCubeCount);
@@ -455,7 +453,7 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting lightCount. Current line is " + fullLine);
+                            Debug.Log("Failed setting lightCount. Current line is " + line);
                         }
 
                         Debug.Log("Set lightCount to " + this.lightCount);
@@ -468,14 +466,14 @@ public class MakeCubes : MonoBehaviour {
                         }
                         catch (System.Exception)
                         {
-                            Debug.Log("Failed setting colorMode. Current line is " + fullLine);
+                            Debug.Log("Failed setting colorMode. Current line is " + line);
                         }
 
                         Debug.Log("Set colorMode to " + this.colorMode);
                     }
                     else
                     {
-                        Debug.Log("Found unusual pieces[0] value of " + pieces[0] + ", line is " + fullLine);
+                        Debug.Log("Found unusual pieces[0] value of " + pieces[0] + ", line is " + line);
                     }
 
                 }
