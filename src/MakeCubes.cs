@@ -137,9 +137,7 @@ public class MakeCubes : MonoBehaviour {
         string path = Application.dataPath + "/../userprefs.txt";
         try
         {
-            StreamReader sr = new StreamReader(path);
-
-            using (sr)
+            using (StreamReader sr = new StreamReader(path))
             {
                 // While there's lines left in the text file, do this:
                 do
